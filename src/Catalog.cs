@@ -9,7 +9,7 @@ namespace ThumbnailStudio
     /// <summary>
     /// Chooses the spawn path in Spawner.Spawn.
     /// </summary>
-    public enum SpawnType { Character, Light, Backdrop, NetProp, Item, ScoutDouble, ZombieScout }
+    public enum SpawnType { Character, Light, Backdrop, NetProp, Item, ScoutDouble, ZombieScout, LocalProp }
 
     public class SpawnDef
     {

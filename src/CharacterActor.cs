@@ -8,6 +8,11 @@ using Zorro.Core;
 
 namespace ThumbnailStudio
 {
+    /// <summary>
+    /// How an actor's body is driven. The order matches UI.ModeNames, whose index is cast to it.
+    /// </summary>
+    public enum ActorMode { Posed, Frozen, Physics, AI }
+
     public class CharacterActor : StudioObject
     {
         public static readonly Dictionary<Character, CharacterActor> ByCharacter =

@@ -168,9 +168,9 @@ public class FreeCam {
         name = name, pos = Util.F(Pos), yaw = Yaw, pitch = Pitch, roll = Roll, fov = Fov,
     };
 
-    public void GoTo(CamShot s, bool instant) {
+    public void GoTo(CamShot s, bool cut) {
         Pos = s.Pos; Yaw = s.yaw; Pitch = s.pitch; Roll = s.roll; Fov = s.fov;
-        if (instant) Snap();
+        if (cut) Snap();
     }
 
     public float PathLength {

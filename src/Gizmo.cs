@@ -3,6 +3,11 @@ using UnityEngine;
 namespace ThumbnailStudio
 {
     /// <summary>
+    /// The order matches the inspector's "Move (G)", "Rotate (R)" row, whose index is cast to it.
+    /// </summary>
+    public enum GizmoMode { Move, Rotate }
+
+    /// <summary>
     /// Screen-space handle for one StudioObject. Handle indices 0-2 are the X, Y and Z axes, and 3
     /// is the centre square, which moves on the camera plane or turns about world up.
     /// </summary>

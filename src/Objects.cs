@@ -8,6 +8,11 @@ using Photon.Pun;
 namespace ThumbnailStudio
 {
     /// <summary>
+    /// What an object is. Saved by name, so the names are part of the scene format.
+    /// </summary>
+    public enum ObjKind { Actor, Prop, Creature, Item, Light, Backdrop }
+
+    /// <summary>
     /// Flat record meant for JSON. Vectors are float arrays, and fields for every object kind share
     /// one type. Initialised defaults stand whenever a field is absent from loaded data.
     /// </summary>

@@ -74,8 +74,8 @@ namespace ThumbnailStudio
     {
         private static bool Prefix(Character __instance)
         {
-            // Free actors keep their posed rotation instead of the game's.
-            if (CharacterActor.ByCharacter.TryGetValue(__instance, out var a) && a.Mode == ActorMode.Free)
+            // Posed actors keep their posed rotation instead of the game's.
+            if (CharacterActor.ByCharacter.TryGetValue(__instance, out var a) && a.Mode == ActorMode.Posed)
             {
                 __instance.refs.rigCreator.transform.rotation = a.PoseRot;
                 return false;
@@ -102,7 +102,7 @@ namespace ThumbnailStudio
             var c = __instance.character;
             // Characters with no actor, or whose actor is in any other mode, animate normally.
             return c == null || !CharacterActor.ByCharacter.TryGetValue(c, out var a)
-                || (a.Mode != ActorMode.Frozen && a.Mode != ActorMode.Free);
+                || (a.Mode != ActorMode.Frozen && a.Mode != ActorMode.Posed);
         }
     }
 
@@ -114,7 +114,7 @@ namespace ThumbnailStudio
             var c = __instance.character;
             // Runs after the ragdoll step, so the puppet pose overwrites the physics result every
             // fixed update.
-            if (c != null && CharacterActor.ByCharacter.TryGetValue(c, out var a) && a.Mode == ActorMode.Free)
+            if (c != null && CharacterActor.ByCharacter.TryGetValue(c, out var a) && a.Mode == ActorMode.Posed)
                 a.ApplyPuppetPose();
         }
     }
@@ -126,7 +126,7 @@ namespace ThumbnailStudio
         {
             var c = __instance.character;
             if (c == null || !CharacterActor.ByCharacter.TryGetValue(c, out var a)) return;
-            if (a.Mode != ActorMode.Free || !a.AnimatorMode) return;
+            if (a.Mode != ActorMode.Posed || !a.AnimatorMode) return;
             var animator = c.refs.animator;
             // Holds the animator in a grounded state with no movement input while posed in
             // animator mode.
@@ -144,11 +144,11 @@ namespace ThumbnailStudio
             var c = __instance.character;
             if (c == null) return true;
             bool block = false;
-            // Non-player actors are immune only while Free or Frozen. Players are immune only with
+            // Non-player actors are immune only while Posed or Frozen. Players are immune only with
             // god mode during an active session.
             if (CharacterActor.ByCharacter.TryGetValue(c, out var a))
                 block = !a.IsPlayer
-                    ? (a.Mode == ActorMode.Free || a.Mode == ActorMode.Frozen)
+                    ? (a.Mode == ActorMode.Posed || a.Mode == ActorMode.Frozen)
                     : Env.GodMode && Studio.Instance != null && Studio.Instance.SessionActive;
             if (!block) return true;
             // Reports the status as not added and skips the original.

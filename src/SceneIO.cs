@@ -81,7 +81,7 @@ namespace ThumbnailStudio
         /// Parse failures toast and stop before anything is cleared, so a broken file leaves the
         /// current scene untouched. A null result also stops, with no message.
         /// </summary>
-        public static IEnumerator Load(string name, Studio s, bool clearFirst)
+        public static IEnumerator Load(string name, Studio s, bool clear)
         {
             string path = Path.Combine(Folder, Safe(name) + ".json");
             SceneFile file;
@@ -89,7 +89,7 @@ namespace ThumbnailStudio
             catch (Exception e) { Studio.Toast("Load failed: " + e.Message); yield break; }
             if (file == null) yield break;
 
-            if (clearFirst) s.DeleteAll();
+            if (clear) s.DeleteAll();
             string current = SceneManager.GetActiveScene().name;
             if (!string.IsNullOrEmpty(file.map) && file.map != current)
                 Studio.Toast("Scene was saved on '" + file.map + "', positions may not match this map.");
