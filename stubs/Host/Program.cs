@@ -39,6 +39,8 @@ namespace Host
 
             PhotonNetwork.JoinRoom("Player", players);
             GameRun.Start(airport);
+            // The run has played a frame before the loader comes in.
+            EngineLoop.Frame();
             Chainloader.LoadPlugins(Assembly.Load("ThumbnailStudio"));
 
             using (TextReader input = script != null ? File.OpenText(script) : Console.In)
