@@ -133,7 +133,8 @@ namespace ThumbnailStudio
 
             Cam.Update(EditorOpen && !CleanView, overUi, typing);
 
-            if (EditorOpen && !CleanView && !Cam.Looking && !Capture.Capturing)
+            // The right button that looks also cancels a pending spawn, so placing still sees it.
+            if (EditorOpen && !CleanView && (!Cam.Looking || PendingSpawn != null) && !Capture.Capturing)
                 HandleViewport(overUi);
             else
                 Gizmo.HandleInput(null, null, false);

@@ -48,8 +48,9 @@ namespace Host
                 string line;
                 while ((line = input.ReadLine()) != null)
                 {
-                    line = line.Trim();
-                    if (line.Length == 0 || line.StartsWith("//")) continue;
+                    // A typed text keeps its trailing spaces.
+                    line = line.TrimStart();
+                    if (line.Trim().Length == 0 || line.StartsWith("//")) continue;
                     Console.WriteLine("> " + line);
                     try
                     {
@@ -95,7 +96,7 @@ namespace Host
                 case "scroll": Input.SetScroll(Float(line)); break;
                 case "gui":
                 {
-                    string text = line;
+                    string text = line.Trim();
                     Imgui.Queue("gui", Target(text, out int nth), nth, null, text);
                     break;
                 }
@@ -106,7 +107,7 @@ namespace Host
                     Imgui.Queue(verb, Target(label, out int nth), nth, line, label);
                     break;
                 }
-                case "rpc": Rpc(line); break;
+                case "rpc": Rpc(line.Trim()); break;
                 case "screen":
                     foreach (string s in Imgui.LastScreen) Console.WriteLine(s);
                     Console.WriteLine("GL primitives: " + GL.primitives);
@@ -125,7 +126,7 @@ namespace Host
             line = line.TrimStart();
             int i = line.IndexOf(' ');
             string w = i < 0 ? line : line.Substring(0, i);
-            line = i < 0 ? "" : line.Substring(i + 1).Trim();
+            line = i < 0 ? "" : line.Substring(i + 1).TrimStart();
             return w;
         }
 
@@ -135,7 +136,7 @@ namespace Host
             if (!line.StartsWith("\"")) return Word(ref line);
             int end = line.IndexOf('"', 1);
             string label = line.Substring(1, end - 1);
-            line = line.Substring(end + 1).Trim();
+            line = line.Substring(end + 1).TrimStart();
             return label;
         }
 

@@ -55,8 +55,10 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
             {
-                if (!c.enabled) continue;
-                if (c.bounds.IntersectRay(ray, out float d) && d <= maxDistance)
+                // As in the engine, a ray doesn't hit a collider it starts inside.
+                Bounds b = c.bounds;
+                if (!c.enabled || b.Contains(ray.origin)) continue;
+                if (b.IntersectRay(ray, out float d) && d <= maxDistance)
                     hits.Add(new RaycastHit { point = ray.GetPoint(d), distance = d, collider = c });
             }
             return hits.OrderBy(h => h.distance).ToArray();
