@@ -161,5 +161,153 @@ namespace ThumbnailStudio.Tests
             Near.Equal(0.15f, Slider(h.Screen(4), "Frame (s)"), 0.002f);
             Assert.Equal("True", h.Scene(7).Value("Frog(Clone)", "Animator", "enabled"));
         }
-    }
+    
+        [Fact]
+        public void SceneListSelectsHidesFreezesAndDeletes()
+        {
+            var h = Host.Run(Open + Beetle + "gui Lights\ngui White Point\nmouse 520 300\nclick\ngui Scene\nscreen\n" +
+                "gui hide#2\ngui hide#2\ngui Beetle  ·  Creature\nscreen\nscene\ngui show#1\ngui show#1\nscene\n" +
+                "gui Unfreeze all\nscene\ngui Freeze all\nscene\n" +
+                "gui Delete all\nscreen\ngui Really delete all?\nframes 1\nscreen\nscene");
+            string list = h.Screen(1);
+            Assert.Contains("Objects (3)\n[You (Player)  ·  Player] | [hide] | [live] | ~[X]\n[Beetle  ·  Creature] | [hide] | [*frozen*] | [X]\n" +
+                "[*White Point  ·  Light*] | [hide] | [X]", list);
+            Assert.Contains("[*Beetle  ·  Creature*] | [show]", h.Screen(2));
+            var hidden = h.Scene(1);
+            Assert.Equal("False", hidden.Value("Beetle(Clone)/Body", "MeshRenderer", "enabled"));
+            Assert.Equal("False", hidden.Value("TS Light White Point", "Light", "enabled"));
+            Assert.Equal("True", h.Scene(2).Value("Beetle(Clone)/Body", "MeshRenderer", "enabled"));
+            Assert.Equal("True", h.Scene(2).Value("TS Light White Point", "Light", "enabled"));
+            Assert.Equal("False", h.Scene(3).Value("Beetle(Clone)", "Rigidbody", "isKinematic"));
+            Assert.Equal("True", h.Scene(4).Value("Beetle(Clone)", "Rigidbody", "isKinematic"));
+            // The player is neither frozen by Freeze all nor deleted by Delete all.
+            Assert.Equal("False", h.Scene(4).Value(Hip, "Rigidbody", "isKinematic"));
+            Assert.Contains("[*Really delete all?*]", h.Screen(3));
+            Assert.Contains("Objects (1)\n", h.Screen(4));
+            Assert.False(h.Scene(5).Has("Beetle(Clone)"));
+            Assert.False(h.Scene(5).Has("TS Light White Point"));
+            Assert.True(h.Scene(5).Has("Character(Clone)"));
+        }
+
+        [Fact]
+        public void SavesAndLoadsScenes()
+        {
+            string folder = "BepInEx/config/ThumbnailStudio/Scenes";
+            var h = Host.Run(Open + Beetle + "type Name Bob\ngui Lights\ngui White Point\nmouse 520 300\nclick\nslide \"  Red\" 0.5\n" +
+                "gui Scene\ntype \"Saved scenes\" a/b \ngui Save\ntype \"Saved scenes\"    \ngui Save\nscreen\n" +
+                "gui Bob  ·  Creature\ntype pos0 3\nframes 1\ngui Load#1\nframes 5\nscene\ngui Add#1\nframes 5\nscene\ngui Del#2\nscreen");
+            Assert.Contains("[Studio] Saved scene 'a_b' (2 objects)", h.Output);
+            Assert.True(File.Exists(Path.Combine(h.Dir, folder, "a_b.json")));
+            Assert.Contains("a_b | [Load] | [Add] | [Del]\nscene | [Load] | [Add] | [Del]", h.Screen(1));
+            var loaded = h.Scene(1);
+            Assert.Contains("[Studio] Loaded scene 'a_b' (2 objects)", h.Output);
+            Assert.Single(loaded.Objects, m => m.Groups["path"].Value == "Beetle(Clone)");
+            Near.Equal(new[] { 0f, 0f, 4.548f }, loaded.Pos("Beetle(Clone)"));
+            Assert.Equal("True", loaded.Value("Beetle(Clone)", "Rigidbody", "isKinematic"));
+            Assert.Contains("color=RGBA(0.5, 1, 1, 1)", loaded.Component("TS Light White Point", "Light"));
+            Assert.Equal(2, h.Scene(2).Objects.Count(m => m.Groups["path"].Value == "Beetle(Clone)"));
+            Assert.DoesNotContain("\nscene | [Load]", h.Screen(2));
+            Assert.False(File.Exists(Path.Combine(h.Dir, folder, "scene.json")));
+
+            string file = Path.Combine(h.Dir, folder, "a_b.json");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"map\": \"Island\"", "\"map\": \"Airport\""));
+            File.WriteAllText(Path.Combine(h.Dir, folder, "broken.json"), "{ \"objects\": [ {");
+            h.Again(Open + Beetle + "gui Scene\ngui Load#1\nframes 5\nscene\ngui Load#2\nframes 2\nscene");
+            Assert.Contains("[Studio] Scene was saved on 'Airport', positions may not match this map.", h.Output);
+            Assert.Contains("[Studio] Load failed: ", h.Output);
+            Assert.Single(h.Scene(1).Objects, m => m.Groups["path"].Value == "Beetle(Clone)");
+            Assert.Equal(h.Scene(1).Objects.Count(), h.Scene(2).Objects.Count());
+        }
+
+        [Fact]
+        public void PicksACharacterJustBehindAPropAndDropsPastItsOwnColliders()
+        {
+            // A double stands at (0, 0, 6.345); a beetle floats at (0, 1, 5) in front of it.
+            var h = Host.Run(Open + "gui Spawn in front of camera instead of click-to-place\ngui Scout Double\nframes 10\ngui Drop\nframes 3\nscene\n" +
+                "gui Spawn in front of camera instead of click-to-place\ngui Creatures\ngui Beetle\nmouse 640 300\nclick\n" +
+                "type pos1 1\ntype pos2 5\nframes 1\nscene\ngui Drop\nframes 1\nscene\ntype pos1 1\nframes 1\ngui Close\nmouse 640 446\nclick\nscreen\n" +
+                "gui Scene\ngui Player (double)  ·  Actor\ntype pos2 9\nframes 3\ngui Close\nmouse 640 446\nclick\nscreen");
+            // Dropping looks for the ground past the object's own colliders and its children's.
+            Near.Equal(0.96f, h.Scene(1).Pos("MushroomZombie_Player(Clone)/Rig/Hip")[1]);
+            Near.Equal(1f, h.Scene(2).Pos("Beetle(Clone)")[1]);
+            Near.Equal(0f, h.Scene(3).Pos("Beetle(Clone)")[1]);
+            // The character 1.3 m behind the prop wins; 4 m behind, the prop does.
+            Assert.Contains("== PLAYER (DOUBLE) ==", h.Screen(1));
+            Assert.Contains("== BEETLE ==", h.Screen(2));
+        }
+
+        [Fact]
+        public void SavesGoesToAndCutsToCameraShots()
+        {
+            var h = Host.Run(Open + "gui Camera\ngui Save current shot\ndown W\nframes 30\nup W\ngui Save current shot\n" +
+                "gui Cut#1\nframes 1\nscene\ngui Go#2\nframes 1\nscene\nframes 60\nscene\n" +
+                "type \"Shot bookmarks\" Wide\ngui Set#1\ngui X#1\nscreen");
+            Near.Equal(new[] { 0f, 1.7f, 0f }, h.Scene(1).Pos("MainCamera"));
+            // Go flies there with smoothing, Cut jumps.
+            float z = h.Scene(2).Pos("MainCamera")[2];
+            Assert.InRange(z, 0.1f, 2.5f);
+            Near.Equal(new[] { 0f, 0.898f, 2.994f }, h.Scene(3).Pos("MainCamera"));
+            string screen = h.Screen();
+            Assert.Contains("Shot bookmarks\n[Save current shot]\n<Shot 2> | [Go] | [Cut] | [Set] | [X]\nCamera path", screen);
+        }
+
+        [Fact]
+        public void CameraPathPlaysThroughItsKeys()
+        {
+            // Keys at yaw 350 and 10: the path turns the short way, through 0.
+            var h = Host.Run("frames 1\nkey F7\nkey P\nlook 175 0\nkey O\ndown D\nframes 30\nup D\nlook -170 0\nkey O\nkey P\nframes 60\nscreen\nframes 150\nscene\n" +
+                "key F6\ngui Camera\nslide Scrub 0\nframes 1\nscene\nslide Scrub 1.5\nframes 1\nscene\nslide Scrub 3\nframes 1\nscene\n" +
+                "gui Loop\ngui Play (P)\nframes 200\nscreen\nkey P\ngui Clear\nscreen");
+            Assert.Contains("[Studio] Add at least 2 path keyframes (key O).", h.Output);
+            Assert.Contains("[Studio] Path key 2 added", h.Output);
+            Assert.Contains("Playing camera path  1.0s / 3.0s", h.Screen(1));
+            var end = h.Scene(1);
+            Near.Equal(10f, end.Rot("MainCamera")[1], 0.05f);
+            Near.Equal(new[] { 15f, 350f, 0f }, h.Scene(2).Rot("MainCamera"), 0.05f);
+            float mid = h.Scene(3).Rot("MainCamera")[1];
+            Assert.True(mid < 0.5f || mid > 359.5f, "mid yaw " + mid);
+            Near.Equal(end.Pos("MainCamera"), h.Scene(4).Pos("MainCamera"));
+            Near.Equal(10f, h.Scene(4).Rot("MainCamera")[1], 0.05f);
+            Assert.Contains("[*Stop*]", h.Screen(2));
+            Assert.Contains("[Play (P)]", h.Screen(3));
+            Assert.DoesNotContain("→ next", h.Screen(3));
+        }
+
+        [Fact]
+        public void OrbitsAndFocusesTheSelection()
+        {
+            var h = Host.Run(Open + "gui Camera\ngui Orbit selected\ngui Spawn\n" + Beetle + "gui Camera\ngui Orbit selected\nframes 60\nscene\n" +
+                "gui Stop orbit\nslide \"Orbit speed\" -30\ngui Orbit selected\nframes 61\nscene\ngui Stop orbit\n" +
+                "type pos2 30\nframes 1\ngui Camera\nkey F\nframes 90\nscene");
+            Assert.Contains("[Studio] Select something to orbit around.", h.Output);
+            // 15°/s for a second round the beetle at (0, 0, 4.548), at the camera's distance and height.
+            var s1 = h.Scene(1);
+            Near.Equal(new[] { -1.177f, 1.7f, 0.155f }, s1.Pos("MainCamera"), 0.02f);
+            Near.Equal(15f, s1.Rot("MainCamera")[1], 0.3f);
+            var s2 = h.Scene(2);
+            Near.Equal(new[] { 1.177f, 1.7f, 0.155f }, s2.Pos("MainCamera"), 0.02f);
+            // Focus brings the camera to 2.5 m from a far selection and looks at it.
+            float[] cam = h.Scene(3).Pos("MainCamera"), bug = h.Scene(3).Pos("Beetle(Clone)");
+            float d = (float)System.Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (cam[i] - bug[i]) * (cam[i] - bug[i])));
+            Near.Equal(2.5f, d, 0.05f);
+        }
+
+        [Fact]
+        public void LoadFallsBackForUnknownTypesAndSkipsLocalProps()
+        {
+            var h = new Host();
+            string folder = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "old.json"), "{ \"map\": \"Island\", \"objects\": [" +
+                "{ \"kind\": \"Creature\", \"prefab\": \"0_Items/Frog\", \"name\": \"Hopper\", \"spawnType\": \"Teleporter\", \"pos\": [1, 0, 5] }," +
+                "{ \"kind\": \"Prop\", \"prefab\": \"Skeleton\", \"name\": \"Bones\", \"spawnType\": \"LocalProp\", \"pos\": [0, 0, 5] } ] }");
+            h.Again(Open + "gui Scene\ngui Load\nframes 5\nscreen\nscene");
+            Assert.Contains("[Studio] Loaded scene 'old' (1 objects)", h.Output);
+            Assert.Contains("[Hopper  ·  Creature]", h.Screen());
+            Near.Equal(new[] { 1f, 0f, 5f }, h.Scene().Pos("Frog(Clone)"));
+            // An unknown type loads as a network prop.
+            Assert.Equal("1002", h.Scene().Value("Frog(Clone)", "PhotonView", "ViewID"));
+            Assert.False(h.Scene().Has("Skeleton(Clone)"));
+        }
+}
 }
