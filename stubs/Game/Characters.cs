@@ -154,9 +154,10 @@ public class Bodypart : MonoBehaviour
 public class CharacterRagdoll : MonoBehaviour
 {
     public Character character;
-    /// <summary>Parents come before their children.</summary>
     public List<Bodypart> partList = new List<Bodypart>();
     public List<Rigidbody> rigidbodies = new List<Rigidbody>();
+
+    private static int Depth(Bodypart p) => p.jointParent ? Depth(p.jointParent) + 1 : 0;
 
     public void ToggleKinematic(bool kinematic)
     {
@@ -182,7 +183,8 @@ public class CharacterRagdoll : MonoBehaviour
     {
         if (character.data.fallSeconds <= 0f)
         {
-            foreach (Bodypart p in partList) p.Animate();
+            // Parents first, so each part meets where its parent now is.
+            foreach (Bodypart p in partList.OrderBy(Depth)) p.Animate();
             return;
         }
         // Limp: loose parts fly with their velocity under gravity until the ground stops them.
@@ -212,6 +214,8 @@ public class CharacterAnimations : MonoBehaviour
     private void Update()
     {
         Animator a = character.refs.animator;
+        // The animator drives a live body; a held (kinematic) one only while its speed is forced.
+        a.enabled = !character.refs.ragdoll.rigidbodies[0].isKinematic || _forcedSpeed >= 0f;
         a.speed = _forcedSpeed >= 0f ? _forcedSpeed : 1f;
         CharacterInput input = character.GetComponent<CharacterInput>();
         a.SetBool("Is Grounded", character.data.fallSeconds <= 0f);

@@ -36,7 +36,7 @@ public static class GameRun
 
     private static Texture2D _defaultEyes, _passedOutEyes, _deadEyes, _zombieEyes;
     private static Texture[] _mouths;
-    private static RuntimeAnimatorController _scout, _mushroom, _frog;
+    private static RuntimeAnimatorController _scout, _mushroom, _scoutmaster, _frog;
 
     private static Texture2D Tex(string name) => new Texture2D(4, 4) { name = name };
 
@@ -49,6 +49,11 @@ public static class GameRun
         return clip;
     }
 
+    /// <summary>A body clip keys every part; those it doesn't move stay straight on the rig.</summary>
+    private static AnimationClip BodyClip(string name, float length, params (string part, float t, Vector3 euler)[] keys) =>
+        Clip(name, length, keys.Concat(Layout.Select(l => l.type.ToString()).Where(p => keys.All(k => k.part != p))
+            .Select(p => (p, 0f, Vector3.zero))).ToArray());
+
     private static RuntimeAnimatorController Controller(params AnimationClip[] clips) =>
         new RuntimeAnimatorController { name = "Controller", animationClips = clips };
 
@@ -60,18 +65,21 @@ public static class GameRun
         _zombieEyes = Tex("Eyes_Zombie");
         _mouths = new Texture[] { Tex("Mouth_A"), Tex("Mouth_O"), Tex("Mouth_E") };
         _scout = Controller(
-            Clip("A_Scout_Idle", 2f, ("Torso", 0f, Vector3.zero), ("Torso", 1f, new Vector3(3f, 0f, 0f)), ("Torso", 2f, Vector3.zero),
+            BodyClip("A_Scout_Idle", 2f, ("Torso", 0f, Vector3.zero), ("Torso", 1f, new Vector3(3f, 0f, 0f)), ("Torso", 2f, Vector3.zero),
                 ("Head", 0f, Vector3.zero), ("Head", 1f, new Vector3(-4f, 0f, 0f)), ("Head", 2f, Vector3.zero)),
-            Clip("A_Scout_Idle_Climb", 1f, ("Arm_L", 0f, new Vector3(0f, 0f, -160f)), ("Arm_R", 0f, new Vector3(0f, 0f, 160f))),
-            Clip("A_Scout_Walk", 1f, ("Leg_L", 0f, new Vector3(30f, 0f, 0f)), ("Leg_L", 0.5f, new Vector3(-30f, 0f, 0f)), ("Leg_L", 1f, new Vector3(30f, 0f, 0f)),
+            BodyClip("Climb_Idle", 1f, ("Arm_L", 0f, new Vector3(0f, 0f, -160f)), ("Arm_R", 0f, new Vector3(0f, 0f, 160f))),
+            BodyClip("A_Scout_Walk", 1f, ("Leg_L", 0f, new Vector3(30f, 0f, 0f)), ("Leg_L", 0.5f, new Vector3(-30f, 0f, 0f)), ("Leg_L", 1f, new Vector3(30f, 0f, 0f)),
                 ("Leg_R", 0f, new Vector3(-30f, 0f, 0f)), ("Leg_R", 0.5f, new Vector3(30f, 0f, 0f)), ("Leg_R", 1f, new Vector3(-30f, 0f, 0f))),
-            Clip("A_Scout_Emote_Wave", 1.5f, ("Arm_R", 0f, new Vector3(0f, 0f, 150f)),
+            BodyClip("A_Scout_Emote_Wave", 1.5f, ("Arm_R", 0f, new Vector3(0f, 0f, 150f)),
                 ("Elbow_R", 0f, new Vector3(0f, 0f, 20f)), ("Elbow_R", 0.75f, new Vector3(0f, 0f, -20f)), ("Elbow_R", 1.5f, new Vector3(0f, 0f, 20f))),
-            Clip("A_Scout_Emote_Dance", 2f, ("Hip", 0f, new Vector3(0f, -20f, 0f)), ("Hip", 1f, new Vector3(0f, 20f, 0f)), ("Hip", 2f, new Vector3(0f, -20f, 0f)),
+            BodyClip("A_Scout_Emote_Dance", 2f, ("Hip", 0f, new Vector3(0f, -20f, 0f)), ("Hip", 1f, new Vector3(0f, 20f, 0f)), ("Hip", 2f, new Vector3(0f, -20f, 0f)),
                 ("Arm_L", 0f, new Vector3(0f, 0f, -90f)), ("Arm_R", 0f, new Vector3(0f, 0f, 90f))));
         _mushroom = Controller(
-            Clip("A_Mushroom_Shamble", 1.2f, ("Torso", 0f, new Vector3(20f, 0f, 0f)), ("Arm_L", 0f, new Vector3(-80f, 0f, 0f)), ("Arm_R", 0f, new Vector3(-80f, 0f, 0f))),
-            Clip("A_Mushroom_Idle", 2f, ("Head", 0f, new Vector3(15f, 0f, 10f))));
+            BodyClip("A_Mushroom_Shamble", 1.2f, ("Torso", 0f, new Vector3(20f, 0f, 0f)), ("Arm_L", 0f, new Vector3(-80f, 0f, 0f)), ("Arm_R", 0f, new Vector3(-80f, 0f, 0f))),
+            BodyClip("A_Mushroom_Idle", 2f, ("Head", 0f, new Vector3(15f, 0f, 10f))));
+        _scoutmaster = Controller(
+            BodyClip("A_Scoutmaster_Stand", 1f, ("Head", 0f, new Vector3(-5f, 0f, 0f))),
+            BodyClip("A_Scoutmaster_Point", 1f, ("Arm_R", 0f, new Vector3(-90f, 0f, 0f))));
         _frog = Controller(
             Clip("Frog_Idle", 1f, ("Body", 0f, Vector3.zero), ("Body", 1f, new Vector3(5f, 0f, 0f))),
             Clip("Frog_Hop", 0.6f, ("Body", 0f, new Vector3(-20f, 0f, 0f)), ("Body", 0.6f, Vector3.zero)));
@@ -88,14 +96,14 @@ public static class GameRun
     }
 
     /// <summary>A character's body: seventeen parts on a rig, each joined to its parent where the standing layout puts it.</summary>
-    private static GameObject Body(string name, bool bot)
+    private static GameObject Body(string name, bool bot, RuntimeAnimatorController controller = null)
     {
         var root = new GameObject(name);
         root.AddComponent<PhotonView>();
         var ch = root.AddComponent<Character>();
         ch.isBot = bot;
         var animator = root.AddComponent<Animator>();
-        animator.runtimeAnimatorController = _scout;
+        animator.runtimeAnimatorController = controller ?? _scout;
         var animations = root.AddComponent<CharacterAnimations>();
         animations.character = ch;
         var ragdoll = root.AddComponent<CharacterRagdoll>();
@@ -190,7 +198,9 @@ public static class GameRun
         Resources.Register("MushroomZombie_Player", () => Zombie("MushroomZombie_Player"));
         Resources.Register("Character_Scoutmaster", () =>
         {
-            GameObject go = Body("Character_Scoutmaster", true);
+            GameObject go = Body("Character_Scoutmaster", true, _scoutmaster);
+            // This rig lists its parts from the extremities in.
+            go.GetComponent<CharacterRagdoll>().partList.Reverse();
             go.AddComponent<Scoutmaster>();
             go.AddComponent<Bot>();
             go.AddComponent<BotToCharacterTranslator>();

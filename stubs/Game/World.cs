@@ -135,7 +135,7 @@ public class WindChillZone : MonoBehaviour
         Character local = Character.localCharacter;
         observedCharacterInsideBounds = local && windZoneBounds.Contains(local.Center);
         if (!windActive) return;
-        if (observedCharacterInsideBounds) ApplyStatus();
+        ApplyStatus();
         foreach (Character c in Character.AllCharacters.ToArray())
             if (c && windZoneBounds.Contains(c.Center)) AddWindForceToCharacter(c, 1f);
     }
@@ -153,9 +153,13 @@ public class WindChillZone : MonoBehaviour
         currentWindDirection = windActive ? Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward : Vector3.zero;
     }
 
-    /// <summary>The wind chills the player standing in it.</summary>
+    /// <summary>The wind chills everyone standing in it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ApplyStatus() => Character.localCharacter.refs.afflictions.AddStatus(StatusType.Cold, 0.05f * Time.deltaTime);
+    private void ApplyStatus()
+    {
+        foreach (Character c in Character.AllCharacters.ToArray())
+            if (c && windZoneBounds.Contains(c.Center)) c.refs.afflictions.AddStatus(StatusType.Cold, 0.05f * Time.deltaTime);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddWindForceToCharacter(Character character, float multiplier) =>
