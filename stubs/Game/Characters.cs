@@ -205,18 +205,18 @@ public class CharacterRagdoll : MonoBehaviour
 public class CharacterAnimations : MonoBehaviour
 {
     public Character character;
-    private float _forcedSpeed = -1f;
+    private float? _forcedSpeed;
 
     public void ForceSpeed(float speed) => _forcedSpeed = speed;
-    public void ResetForceSpeed() => _forcedSpeed = -1f;
+    public void ResetForceSpeed() => _forcedSpeed = null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         Animator a = character.refs.animator;
         // The animator drives a live body; a held (kinematic) one only while its speed is forced.
-        a.enabled = !character.refs.ragdoll.rigidbodies[0].isKinematic || _forcedSpeed >= 0f;
-        a.speed = _forcedSpeed >= 0f ? _forcedSpeed : 1f;
+        a.enabled = !character.refs.ragdoll.rigidbodies[0].isKinematic || _forcedSpeed.HasValue;
+        a.speed = _forcedSpeed ?? 1f;
         CharacterInput input = character.GetComponent<CharacterInput>();
         a.SetBool("Is Grounded", character.data.fallSeconds <= 0f);
         a.SetFloat("Input X", input ? input.movementInput.x : 0f);

@@ -101,5 +101,152 @@ namespace ThumbnailStudio.Tests
             Assert.Equal("False", live.Value(D, "MushroomZombie", "enabled"));
             Assert.Contains("[*Physics*] | ~[AI]", h.Screen());
         }
-    }
+    
+        [Fact]
+        public void AnimatesFromTheClipListOrTheAnimator()
+        {
+            var h = Host.Run(Double + "screen\ngui Emotes\nscreen\ntype Find walk\nscreen\ngui All\n" +
+                "gui Emote Dance   ·A_Scout_Emote_Dance\nscreen\ngui Pause\nslide \"Frame (s)\" 1\nframes 3\nscreen\nscene\n" +
+                "slide Speed -1\ngui Play\nframes 90\nscreen\n" +
+                "gui Animator mode (use if a pose looks wrong)\nframes 3\nscene\ngui (none - let the game animate)\nscreen");
+            string list = h.Screen(1);
+            Assert.Contains("[(none - let the game animate)]\n[Mushroom Idle   ·A_Mushroom_Idle]\n[Mushroom Shamble   ·A_Mushroom_Shamble]\n" +
+                "[Emote Dance   ·A_Scout_Emote_Dance]\n[Emote Wave   ·A_Scout_Emote_Wave]\n[*Idle   ·A_Scout_Idle*]\n[Walk   ·A_Scout_Walk]\n[Climb Idle]\n7 animations.", list);
+            Assert.Contains("Find | <emote> | [Emotes] | [All]\n[(none - let the game animate)]\n[Emote Dance   ·A_Scout_Emote_Dance]\n[Emote Wave   ·A_Scout_Emote_Wave]\n7 animations", h.Screen(2));
+            Assert.Contains("[(none - let the game animate)]\n[Walk   ·A_Scout_Walk]\n7 animations", h.Screen(3));
+            Assert.InRange(ObjectTests.Slider(h.Screen(4), "Frame (s)"), 0f, 0.02f);
+            Assert.Contains("A_Scout_Emote_Dance | [Play]", h.Screen(5));
+            // At 1 s the dance turns the hip 20° to the body's left.
+            Near.Equal(new[] { 0f, 200f, 0f }, h.Scene(1).Rot(D + "/Rig/Hip"), 0.1f);
+            // Backwards from 1 s for a second and a half of a 2 s clip wraps round to 1.5 s.
+            Near.Equal(1.5f, ObjectTests.Slider(h.Screen(6), "Frame (s)"), 0.002f);
+            var animator = h.Scene(2);
+            Assert.Contains("state=A_Scout_Emote_Dance @ ", animator.Component(D, "Animator"));
+            Assert.Contains("enabled=True", animator.Component(D, "Animator"));
+            Assert.Contains("(game animator) | [*Pause*]", h.Screen(7));
+        }
+
+        [Fact]
+        public void AnimatorModeHoldsThePosedPlayerGroundedAndStill()
+        {
+            var h = Host.Run(Open + "gui World\ngui Select / pose me\nkey K\ngui Back to pose\ngui Animator mode (use if a pose looks wrong)\n" +
+                "key F6\nkey F7\ndown W\nframes 20\nscene\nup W\ngui Give my body back to the game\nkey F6\ngui World\ngui Give my body back to the game\nkey F6\nkey F7\ndown W\nframes 5\nscene");
+            var held = h.Scene(1);
+            Assert.Contains("parameters=Input X=0, Input Y=0, Is Grounded=True", held.Component("Character(Clone)", "Animator"));
+            Assert.Contains("movementInput=(0, 1)", held.Component("Character(Clone)", "CharacterInput"));
+            Near.Equal(new[] { 0f, 0.9f, 0f }, held.Pos("Character(Clone)/Rig/Hip"));
+            Assert.Contains("Input Y=1", h.Scene(2).Component("Character(Clone)", "Animator"));
+        }
+
+        [Fact]
+        public void TurnsHeadAndLimbsOnTheClipFrameAndSavesThem()
+        {
+            var h = Host.Run(Double + "gui Emote Wave   ·A_Scout_Emote_Wave\ngui Pause\nslide \"Frame (s)\" 0.75\n" +
+                "slide \"Tilt (nod)\" 30\ngui Arm R\nslide Forward/back 45\nframes 3\nscene\nframes 20\nscene\n" +
+                "gui Scene\ngui Save\ngui Player (double)  ·  Actor\ngui Reset Arm R\nframes 3\nscene\ngui Reset all limbs\nframes 3\nscene");
+            var s = h.Scene(1);
+            Near.Equal(new[] { 30f, 180f, 0f }, s.Rot(D + "/Rig/Head"), 0.1f);
+            Near.Equal(new[] { 45f, 180f, 150f }, s.Rot(D + "/Rig/Arm_R"), 0.1f);
+            // Laid on the clip's frame each frame, they never add up.
+            Near.Equal(s.Rot(D + "/Rig/Arm_R"), h.Scene(2).Rot(D + "/Rig/Arm_R"), 0.01f);
+            Near.Equal(new[] { 0f, 180f, 150f }, h.Scene(3).Rot(D + "/Rig/Arm_R"), 0.1f);
+            Near.Equal(new[] { 30f, 180f, 0f }, h.Scene(3).Rot(D + "/Rig/Head"), 0.1f);
+            Near.Equal(new[] { 0f, 180f, 0f }, h.Scene(4).Rot(D + "/Rig/Head"), 0.1f);
+            string file = File.ReadAllText(Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes", "my scene.json"));
+            Assert.Matches(@"""limbs"": \[\s*3\.0,\s*45\.0,\s*0\.0,\s*0\.0\s*\]", file);
+            Assert.Contains("\"headTilt\": 30.0", file);
+            h.Again(Open + "gui Scene\ngui Load\nframes 20\nscene");
+            Near.Equal(new[] { 45f, 180f, 150f }, h.Scene().Rot(D + "/Rig/Arm_R"), 0.1f);
+            Near.Equal(new[] { 30f, 180f, 0f }, h.Scene().Rot(D + "/Rig/Head"), 0.1f);
+        }
+
+        [Fact]
+        public void ShowsEyesAndMouths()
+        {
+            var h = Host.Run(Double + "screen\ngui Dead\nframes 2\nscene\ngui Default#1\nframes 2\nscene\ngui Mouth 2\nframes 2\nscene\ngui Default#2\nframes 2\nscene");
+            Assert.Contains("Expression\n[*Default*] | [Eyes 1] | [Eyes 2] | [Eyes 3] | [Passed out]\n[Dead] | [Zombie]\n[*Default*] | [Mouth 1] | [Mouth 2] | [Mouth 3]", h.Screen());
+            Assert.EndsWith("_MainTex=Eyes_Dead", h.Scene(1).Component(D + "/Rig/Head/Eye_L", "MeshRenderer"));
+            Assert.EndsWith("_MainTex=Eyes_Dead", h.Scene(1).Component(D + "/Rig/Head/Eye_R", "MeshRenderer"));
+            Assert.EndsWith("_MainTex=Eyes_Default", h.Scene(2).Component(D + "/Rig/Head/Eye_L", "MeshRenderer"));
+            Assert.EndsWith("_UseTalkSprites=1 _TalkSprite=Mouth_O", h.Scene(3).Component(D + "/Rig/Jaw/Mouth", "MeshRenderer"));
+            Assert.Contains("_UseTalkSprites=0", h.Scene(4).Component(D + "/Rig/Jaw/Mouth", "MeshRenderer"));
+        }
+
+        [Fact]
+        public void ZombiesShowMushroomsHuntAndAreNeverPutAway()
+        {
+            const string Z = "MushroomZombie(Clone)";
+            var h = Host.Run(Open + "gui Spawn in front of camera instead of click-to-place\ngui Mushroom Zombie\nframes 12\ngui Show mushrooms\nframes 2\nscene\n" +
+                "gui Show mushrooms\ngui Wake up and hunt (AI)\nframes 60\nscene\ntype pos2 200\nframes 10\nscene\ngui Delete\nframes 2\nscene\n" +
+                "gui Spawn\ngui Mushroom Zombie\nframes 12\ngui Delete\nframes 2");
+            Assert.Contains(Z + "/Rig/Head/Mushroom inactive", h.Scene(1).Text);
+            var hunting = h.Scene(2);
+            Assert.Contains(Z + "/Rig/Head/Mushroom active", hunting.Text);
+            Assert.Equal("  MushroomZombie enabled=True asleep=False", hunting.Component(Z, "MushroomZombie"));
+            Assert.Contains("data.hunters=1", hunting.Component("Character(Clone)", "Character"));
+            Assert.InRange(hunting.Pos(Z + "/Rig/Hip")[2], 3f, 5.5f);
+            // Far from the player, a zombie with an actor is not put away.
+            Assert.Equal("active", h.Scene(3).Object(Z).Groups["state"].Value);
+            Assert.False(h.Scene(4).Has(Z));
+            Assert.Contains("data.hunters=0", h.Scene(4).Component("Character(Clone)", "Character"));
+            // A zombie that never woke throws on destroy; the plug-in swallows that.
+            Assert.DoesNotContain("[Exception]", h.Output);
+        }
+
+        [Fact]
+        public void RagdollsLaunchesFreezesCopiesAndReleases()
+        {
+            var h = Host.Run(Double + "gui Dead\ngui Mouth 1\nslide Turn 40\ngui Ragdoll\nframes 2\nscene\ngui Launch up\nframes 1\nscene\nframes 10\nscene\n" +
+                "gui Freeze as is\nframes 1\nscreen\ngui Back to pose\nframes 1\nscreen\ngui Launch away\nframes 1\nscene\n" +
+                "gui Back to pose\nframes 20\ngui Skeleton copy\nframes 2\nscreen\nscene\ngui Copy\n" +
+                "gui Scene\ngui Player (double)  ·  Actor\ngui Release to game (normal behaviour)\nframes 3\nscreen\nscene");
+            Assert.Contains("data.fallSeconds=2.9", h.Scene(1).Component(D, "Character"));
+            // Straight up at the launch force, less what gravity took in the step since.
+            float[] up = Scene.Vec(h.Scene(2).Value(D + "/Rig/Hip", "Rigidbody", "linearVelocity"));
+            Near.Equal(new[] { 0f, 12f, 0f }, up, 0.2f);
+            Assert.True(h.Scene(3).Pos(D + "/Rig/Hip")[1] > 1.5f);
+            Assert.Contains("[*Freeze as is*]", h.Screen(1));
+            Assert.Contains("[*Posed*]", h.Screen(2));
+            // Away from the camera (down +z, 15° below level) and up.
+            float[] v = Scene.Vec(h.Scene(4).Value(D + "/Rig/Hip", "Rigidbody", "linearVelocity"));
+            Assert.True(v[2] > 5f && v[1] > 3f && Math.Abs(v[0]) < 0.01f, string.Join(",", v));
+            Assert.Contains("== PLAYER (DOUBLE) SKELETON ==", h.Screen(3));
+            Assert.Contains("[*Frozen (sits still)*]", h.Screen(3));
+            Assert.True(h.Scene(5).Has("Skeleton(Clone)/Hand_R"));
+            Assert.Contains("[Studio] This object can't be duplicated.", h.Output);
+            string released = h.Screen(4);
+            Assert.Contains("[Posed] | [Frozen] | [Physics] | [*AI*]", released);
+            Assert.Contains("Turn | {0}", released);
+            Assert.Contains("Expression\n[*Default*] | [Eyes 1]", released);
+            Assert.Contains("_UseTalkSprites=0", h.Scene(6).Component(D + "/Rig/Jaw/Mouth", "MeshRenderer"));
+            Assert.Equal("True", h.Scene(6).Value(D, "MushroomZombie", "enabled"));
+        }
+
+        [Fact]
+        public void PlayerIsFirstUndeletableAndCanBePosedHiddenAndMoved()
+        {
+            const string P = "Character(Clone)";
+            var h = Host.Run(Open + "gui Scene\nscreen\ngui World\nscreen\ngui Select / pose me\nscreen\ngui Hide me#1\nframes 1\n" +
+                "rpc CharacterCustomization ShowAllRenderers\nscene\ngui Show me#1\nscene\n" +
+                "down D\nframes 60\nup D\nframes 30\ngui Teleport me to camera\nframes 3\nscene\n" +
+                "key K\nscreen\ngui Give my body back to the game#1\nframes 1\nscreen\ngui Scene\ngui Save");
+            Assert.Contains("Objects (1)\n[You (Player)  ·  Player] | [hide] | [live] | ~[X]", h.Screen(1));
+            Assert.Contains("[Select / pose me] | [Hide me] | [Teleport me to camera]", h.Screen(2));
+            Assert.DoesNotContain("Give my body back", h.Screen(2));
+            Assert.Contains("== YOU (PLAYER) ==", h.Screen(3));
+            Assert.Contains("[Focus] | [Drop] | [Face cam] | [To cam] | ~[Copy] | ~[Delete]", h.Screen(3));
+            // The game showed the renderers again; the actor hid them again.
+            Assert.Equal("False", h.Scene(1).Value(P + "/Rig/Head", "MeshRenderer", "enabled"));
+            Assert.Equal("True", h.Scene(2).Value(P + "/Rig/Head", "MeshRenderer", "enabled"));
+            // 2 m ahead of the camera, down on the ground.
+            var moved = h.Scene(3);
+            float[] cam = moved.Pos("MainCamera"), hip = moved.Pos(P + "/Rig/Hip");
+            Near.Equal(cam[0], hip[0], 0.02f);
+            Near.Equal(cam[2] + 2f * 0.966f, hip[2], 0.02f);
+            Near.Equal(0.9f, hip[1], 0.02f);
+            Assert.Contains("[Posed] | [*Frozen*] | [Physics] | ~[AI]", h.Screen(4));
+            Assert.Contains("[Posed] | [Frozen] | [*Physics*] | ~[AI]", h.Screen(5));
+            Assert.Contains("[Studio] Saved scene 'my scene' (0 objects)", h.Output);
+        }
+}
 }
