@@ -248,5 +248,50 @@ namespace ThumbnailStudio.Tests
             Assert.Contains("[Posed] | [Frozen] | [*Physics*] | ~[AI]", h.Screen(5));
             Assert.Contains("[Studio] Saved scene 'my scene' (0 objects)", h.Output);
         }
+
+        [Fact]
+        public void ModesFollowTheFreezeRulesAndTheChainHoldsWhileMoving()
+        {
+            // The Scoutmaster's rig lists its parts from the extremities in, and has no idle clip.
+            const string S = "Character_Scoutmaster(Clone)";
+            var h = Host.Run(Open + "gui Spawn in front of camera instead of click-to-place\ngui Scoutmaster\nframes 12\nscreen\nscene\ntype pos0 1\nscene\n" +
+                "gui Local axes\nkey K\nscreen\nkey K\nscreen\nkey K\nscreen\ngui AI\nframes 60\nscene\n" +
+                "gui Scene\ngui Unfreeze all\nscreen\ngui Freeze all\nscreen\n" +
+                "gui World\ngui Select / pose me\nkey K\nscreen\nkey K\nscreen");
+            Assert.Contains("(game animator) | [*Pause*]", h.Screen(1));
+            float[] before = Sub(h.Scene(1).Pos(S + "/Rig/Tail"), h.Scene(1).Pos(S + "/Rig/Hip"));
+            Near.Equal(before, Sub(h.Scene(2).Pos(S + "/Rig/Tail"), h.Scene(2).Pos(S + "/Rig/Hip")), 0.002f);
+            Near.Equal(1f, h.Scene(2).Pos(S + "/Rig/Hand_L")[0] - h.Scene(1).Pos(S + "/Rig/Hand_L")[0], 0.002f);
+            // K on a posed actor lets it go; again freezes it as it is; again lets it go.
+            Assert.Contains("[Posed] | [Frozen] | [*Physics*] | [AI]", h.Screen(2));
+            Assert.Contains("[Posed] | [*Frozen*] | [Physics] | [AI]", h.Screen(3));
+            Assert.Contains("[Posed] | [Frozen] | [*Physics*] | [AI]", h.Screen(4));
+            // The AI walks the body toward the player.
+            var ai = h.Scene(3);
+            Assert.Equal("True", ai.Value(S, "BotToCharacterTranslator", "enabled"));
+            Assert.InRange(ai.Pos(S + "/Rig/Hip")[2], 3f, 5.5f);
+            Assert.Contains("[*AI*]", h.Screen(5));
+            Assert.Contains("[*Frozen*] | [Physics] | [AI]", h.Screen(6));
+            Assert.Contains("[Posed] | [*Frozen*] | [Physics] | ~[AI]", h.Screen(7));
+            Assert.Contains("[Posed] | [Frozen] | [*Physics*] | ~[AI]", h.Screen(8));
+        }
+
+        [Fact]
+        public void LoadsLegacyAndUnknownModesAsPosedAndIgnoresAPartialLimb()
+        {
+            var h = new Host();
+            string folder = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "old.json"), "{ \"objects\": [" +
+                "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie_Player\", \"name\": \"Old\", \"spawnType\": \"ScoutDouble\", \"mode\": \"Frozen\"," +
+                "  \"pos\": [0, 0.96, 6], \"rot\": [0, 1, 0, 0], \"clip\": \"A_Scout_Emote_Wave\", \"clipTime\": 0.75, \"clipPlaying\": false, \"limbs\": [3, 45, 0, 0, 4, 10] }," +
+                "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie\", \"name\": \"Odd\", \"spawnType\": \"Character\", \"mode\": \"Dancing\", \"pos\": [3, 0.96, 6] } ] }");
+            h.Again(Open + "gui Scene\ngui Load\nframes 20\nscene\ngui Old  ·  Actor\nscreen\ngui Odd  ·  Actor\nscreen");
+            var s = h.Scene();
+            Near.Equal(new[] { 45f, 180f, 150f }, s.Rot(D + "/Rig/Arm_R"), 0.1f);
+            Near.Equal(new[] { 0f, 180f, 0f }, s.Rot(D + "/Rig/Head"), 0.1f);
+            Assert.Contains("[*Posed*] | [Frozen]", h.Screen(1));
+            Assert.Contains("[*Posed*] | [Frozen]", h.Screen(2));
+        }
 }
 }
