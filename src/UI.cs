@@ -556,8 +556,11 @@ namespace ThumbnailStudio
         private static string HourText(float t)
         {
             // For example, 13.75 gives "13:45". The % 24 wraps a full 24 to 00.
-            int h = Mathf.FloorToInt(t) % 24;
-            int m = Mathf.FloorToInt((t - Mathf.Floor(t)) * 60f);
+            // Counted in whole minutes with a small margin, so float error can't lose one (5.6
+            // is 05:36, not 05:35).
+            int minutes = Mathf.FloorToInt(t * 60f + 0.001f);
+            int h = minutes / 60 % 24;
+            int m = minutes % 60;
             return $"{h:00}:{m:00}";
         }
 

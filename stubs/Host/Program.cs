@@ -241,12 +241,13 @@ namespace Host
 
         private static bool Plain(Type t) =>
             t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(Vector2) || t == typeof(Vector3) || t == typeof(Quaternion)
-            || t == typeof(Color) || t == typeof(LayerMask) || (t.IsArray && Plain(t.GetElementType()));
+            || t == typeof(Color) || t == typeof(LayerMask) || t == typeof(Bounds) || (t.IsArray && Plain(t.GetElementType()));
 
         private static string Format(object v) =>
             v is float f ? Num.F(f)
             : v is Quaternion q ? q.eulerAngles.ToString()
             : v is LayerMask m ? m.value.ToString()
+            : v is Bounds b ? "[center " + b.center + " size " + b.size + "]"
             : v is Array a ? "[" + string.Join(", ", a.Cast<object>().Select(Format)) + "]"
             : v?.ToString() ?? "null";
     }

@@ -122,6 +122,9 @@ namespace ThumbnailStudio.Tests
 
     public static class Near
     {
+        public static float Distance(float[] a, float[] b) =>
+            (float)Math.Sqrt(Enumerable.Range(0, a.Length).Sum(i => (a[i] - b[i]) * (a[i] - b[i])));
+
         public static void Equal(float expected, float actual, float tolerance = 0.01f) =>
             Assert.True(Math.Abs(expected - actual) <= tolerance, $"expected {expected} but was {actual}");
 
