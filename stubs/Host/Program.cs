@@ -220,13 +220,15 @@ namespace Host
         /// <summary>Own public fields and properties of plain values; a game data object one level down.</summary>
         private static void Values(object o, StringBuilder line, string prefix)
         {
+            // An overriding property is printed once, from the most derived type.
+            var seen = new HashSet<string>();
             for (Type t = o.GetType(); t != null && !Bases.Contains(t) && t != typeof(object); t = t.BaseType)
             {
                 const BindingFlags own = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly;
                 var members = t.GetFields(own).Select(f => (f.Name, f.FieldType, (Func<object>)(() => f.GetValue(o))))
                     .Concat(t.GetProperties(own).Where(p => p.GetIndexParameters().Length == 0 && p.CanRead && p.Name != "material" && p.Name != "enabled")
                         .Select(p => (p.Name, p.PropertyType, (Func<object>)(() => p.GetValue(o)))));
-                foreach (var (name, type, get) in members)
+                foreach (var (name, type, get) in members.Where(m => seen.Add(m.Name)))
                 {
                     object value;
                     try { value = get(); }

@@ -51,7 +51,7 @@ namespace ThumbnailStudio.Tests
             Assert.Equal(2, screens.Count);
             Assert.All(screens, m => Near.Equal(new[] { 12f, 7f, 0.05f }, Scene.Vec(m.Groups["scale"].Value)));
             Assert.All(screens, m => Near.Equal(3.5f, Scene.Vec(m.Groups["pos"].Value)[1]));
-            Assert.EndsWith("shadowCastingMode=Off receiveShadows=False materialInfo=Universal Render Pipeline/Unlit _Color=RGBA(0, 0.85, 0.2, 1)",
+            Assert.EndsWith("size (11.943, 7, 1.27)] shadowCastingMode=Off receiveShadows=False materialInfo=Universal Render Pipeline/Unlit _Color=RGBA(0, 0.85, 0.2, 1)",
                 s.Component("TS Backdrop Green Screen", "MeshRenderer"));
             Assert.Throws<System.InvalidOperationException>(() => s.Component("TS Backdrop Green Screen", "BoxCollider"));
             Assert.DoesNotContain("Click in the world", h.Screen(4));

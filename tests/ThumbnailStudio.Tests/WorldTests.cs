@@ -17,7 +17,7 @@ namespace ThumbnailStudio.Tests
         {
             var h = Host.Run(World + "gui Dawn\nframes 30\nscreen\nscene\nrpc DayNightManager RPCA_SyncTime 3\nscene\n" +
                 "slide \"Time  05:36\" 18.6\nframes 2\nscene\ngui Lock time (stop the day cycle)\nrpc DayNightManager RPCA_SyncTime 3\nscene\n" +
-                "slide \"Day speed\" 10\nframes 59\nscene\nslide \"Day speed\" 0\nframes 60\nscene\ngui Noon\ngui Scene\ngui Save");
+                "slide \"Day speed\" 10\nframes 59\nscene\nslide \"Day speed\" 0\nscene\nframes 60\nscene\ngui Noon\ngui Scene\ngui Save");
             Assert.Contains("Time  05:36 | {5.6}\n[x] Lock time (stop the day cycle)", h.Screen());
             Near.Equal(5.6f, Hour(h.Scene(1)), 0.001f);
             // While locked, the room's time sync is dropped.
@@ -26,7 +26,7 @@ namespace ThumbnailStudio.Tests
             Near.Equal(3f, Hour(h.Scene(4)), 0.001f);
             // Two frames at the game's 24 h in 20 min, then 59 at ten times that: 0.197 h.
             Near.Equal(3.197f, Hour(h.Scene(5)), 0.001f);
-            Near.Equal(Hour(h.Scene(5)), Hour(h.Scene(6)), 0.0001f);
+            Near.Equal(Hour(h.Scene(6)), Hour(h.Scene(7)), 0.0001f);
 
             // Load restores the lock and the hour, wrapped into the day.
             string file = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes", "my scene.json");
