@@ -197,6 +197,7 @@ namespace Host
             if ((go.hideFlags & HideFlags.HideInHierarchy) != 0) sb.Append(" hidden");
             if (go.kept) sb.Append(" kept");
             sb.Append(" pos ").Append(t.position).Append(" rot ").Append(t.eulerAngles).Append(" scale ").Append(t.localScale);
+            if (go.layer != 0) sb.Append(" layer ").Append(go.layer);
             Console.WriteLine(sb);
             foreach (Component c in go.GetComponents<Component>().Where(c => !(c is Transform)))
             {

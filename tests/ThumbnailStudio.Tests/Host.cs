@@ -76,7 +76,7 @@ namespace ThumbnailStudio.Tests
 
         public Scene(string text) { Text = text; }
 
-        private static readonly Regex ObjectLine = new Regex(@"^(?<path>.+?) (?<state>active|inactive|inactive-parent)(?<flags>( hidden| kept)*) pos (?<pos>\(.*?\)) rot (?<rot>\(.*?\)) scale (?<scale>\(.*?\))$");
+        private static readonly Regex ObjectLine = new Regex(@"^(?<path>.+?) (?<state>active|inactive|inactive-parent)(?<flags>( hidden| kept)*) pos (?<pos>\(.*?\)) rot (?<rot>\(.*?\)) scale (?<scale>\(.*?\))( layer (?<layer>\d+))?$");
 
         public IEnumerable<Match> Objects => Text.Split('\n').Select(l => ObjectLine.Match(l)).Where(m => m.Success);
 
