@@ -86,13 +86,16 @@ namespace ThumbnailStudio
             // frame, after rendering is complete.
             yield return null;
             yield return new WaitForEndOfFrame();
-            string folder = Settings.ResolveScreenshotFolder();
-            // The millisecond timestamp keeps file names apart when captures come in quick
-            // succession.
-            string file = Path.Combine(folder, "PEAK_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".png");
+            string file = "";
             int scale = Mathf.Clamp(Settings.SuperSize.Value, 1, 4);
             try
             {
+                // The folder is made inside the try, so one that can't be made fails this capture
+                // like any other error and the HUD still comes back.
+                string folder = Settings.ResolveScreenshotFolder();
+                // The millisecond timestamp keeps file names apart when captures come in quick
+                // succession.
+                file = Path.Combine(folder, "PEAK_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".png");
                 // With Aspect 0 or cropping turned off, the whole frame goes straight to disk.
                 if (!(CropToAspect && Aspect != 0))
                 {

@@ -193,7 +193,13 @@ public static class GameRun
 
     private static void RegisterPrefabs()
     {
-        Resources.Register("Character", () => Body("Character", false).AddComponent<CharacterInput>().gameObject);
+        Resources.Register("Character", () =>
+        {
+            GameObject go = Body("Character", false);
+            go.AddComponent<CharacterInput>();
+            go.AddComponent<Zorro.Core.Player>();
+            return go;
+        });
         Resources.Register("MushroomZombie", () => Zombie("MushroomZombie"));
         Resources.Register("MushroomZombie_Player", () => Zombie("MushroomZombie_Player"));
         Resources.Register("Character_Scoutmaster", () =>
@@ -204,13 +210,6 @@ public static class GameRun
             go.AddComponent<Scoutmaster>();
             go.AddComponent<Bot>();
             go.AddComponent<BotToCharacterTranslator>();
-            return go;
-        });
-        Resources.Register("Player", () =>
-        {
-            var go = new GameObject("Player");
-            go.AddComponent<PhotonView>();
-            go.AddComponent<Zorro.Core.Player>();
             return go;
         });
         Resources.Register("PlayerGhost", () =>

@@ -91,9 +91,13 @@ namespace ThumbnailStudio.Tests
             File.WriteAllText(Path.Combine(h.Dir, "file"), "");
             string cfg = Path.Combine(h.Dir, "BepInEx", "config", "com.thumbnailstudio.peak.cfg");
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Folder = \n", "Folder = " + Path.Combine(h.Dir, "file", "shots") + "\n"));
-            h.Again(Open + "gui Capture\ngui Open screenshot folder");
-            Assert.Contains("[Studio] ", h.Output.Split("gui Open screenshot folder")[1]);
+            h.Again(Open + "gui Capture\ngui Open screenshot folder\nkey F9\nframes 5\nscene");
+            Assert.Contains("[Studio] ", h.Output.Split("gui Open screenshot folder")[1].Split("> key F9")[0]);
             Assert.DoesNotContain("[OpenURL]", h.Output);
+            // A capture into it fails with a toast and gives the HUD back.
+            Assert.Contains("[Studio] Screenshot failed: ", h.Output);
+            Assert.DoesNotContain("[Studio] Saved", h.Output);
+            Assert.Contains("  Canvas enabled=True isRootCanvas=True", h.Scene().Component("GUI", "Canvas"));
         }
 
         [Fact]

@@ -123,7 +123,10 @@ namespace ThumbnailStudio.Tests
             Assert.True(Near.Distance(spared.Pos(Hip), blown.Pos(Hip)) > 2f, "the wind pushed the player");
             Assert.True(Near.Distance(spared.Pos("Character_Scoutmaster(Clone)/Rig/Hip"), blown.Pos("Character_Scoutmaster(Clone)/Rig/Hip")) > 2f);
             Near.Equal(spared.Pos(D + "/Rig/Hip"), blown.Pos(D + "/Rig/Hip"), 0.001f);
+            // The cold reaches the player without god mode and a live actor, never a frozen one.
             Assert.NotEqual("[0, 0, 0, 0]", blown.Value("Character(Clone)", "CharacterAfflictions", "statuses"));
+            Assert.NotEqual("[0, 0, 0, 0]", blown.Value("Character_Scoutmaster(Clone)", "CharacterAfflictions", "statuses"));
+            Assert.Equal("[0, 0, 0, 0]", blown.Value(D, "CharacterAfflictions", "statuses"));
             Near.Equal(new[] { 0f, 0f, 0f }, h.Scene(3).Pos(Zone + "/Storm"));
         }
 
