@@ -53,10 +53,7 @@ namespace ThumbnailStudio.Tests
         [Fact]
         public void NeverSpawnsAPlayerBody()
         {
-            var h = new Host();
-            string folder = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "me.json"), "{ \"objects\": [ { \"kind\": \"Actor\", \"prefab\": \"Character\", \"name\": \"Me\", " +
+            var h = Host.WithScene("me", "{ \"objects\": [ { \"kind\": \"Actor\", \"prefab\": \"Character\", \"name\": \"Me\", " +
                 "\"spawnType\": \"Character\", \"pos\": [0, 0, 5] } ] }");
             h.Again(Open + "gui Scene\ngui Load\nframes 3\nscene");
             Assert.Contains("[Studio] Character is a player body and can't be spawned (use Scout Double instead).", h.Output);
@@ -101,7 +98,7 @@ namespace ThumbnailStudio.Tests
             Assert.Equal("False", live.Value(D, "MushroomZombie", "enabled"));
             Assert.Contains("[*Physics*] | ~[AI]", h.Screen());
         }
-    
+
         [Fact]
         public void AnimatesFromTheClipListOrTheAnimator()
         {
@@ -152,7 +149,7 @@ namespace ThumbnailStudio.Tests
             Near.Equal(new[] { 0f, 180f, 150f }, h.Scene(3).Rot(D + "/Rig/Arm_R"), 0.1f);
             Near.Equal(new[] { 30f, 180f, 0f }, h.Scene(3).Rot(D + "/Rig/Head"), 0.1f);
             Near.Equal(new[] { 0f, 180f, 0f }, h.Scene(4).Rot(D + "/Rig/Head"), 0.1f);
-            string file = File.ReadAllText(Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes", "my scene.json"));
+            string file = File.ReadAllText(Path.Combine(h.SceneFolder, "my scene.json"));
             Assert.Matches(@"""limbs"": \[\s*3\.0,\s*45\.0,\s*0\.0,\s*0\.0\s*\]", file);
             Assert.Contains("\"headTilt\": 30.0", file);
             h.Again(Open + "gui Scene\ngui Load\nframes 20\nscene");
@@ -279,10 +276,7 @@ namespace ThumbnailStudio.Tests
         [Fact]
         public void LoadsLegacyAndUnknownModesAsPosedAndIgnoresAPartialLimb()
         {
-            var h = new Host();
-            string folder = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "old.json"), "{ \"objects\": [" +
+            var h = Host.WithScene("old", "{ \"objects\": [" +
                 "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie_Player\", \"name\": \"Old\", \"spawnType\": \"ScoutDouble\", \"mode\": \"Frozen\"," +
                 "  \"pos\": [0, 0.96, 6], \"rot\": [0, 1, 0, 0], \"clip\": \"A_Scout_Emote_Wave\", \"clipTime\": 0.75, \"clipPlaying\": false, \"limbs\": [3, 45, 0, 0, 4, 10] }," +
                 "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie\", \"name\": \"Odd\", \"spawnType\": \"Character\", \"mode\": \"Dancing\", \"pos\": [3, 0.96, 6] } ] }");

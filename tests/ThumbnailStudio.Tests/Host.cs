@@ -37,6 +37,17 @@ namespace ThumbnailStudio.Tests
 
         public static Host Run(string script, params string[] options) => new Host().Again(script, options);
 
+        /// <summary>A fresh game folder holding a saved scene file, before any start.</summary>
+        public static Host WithScene(string name, string json)
+        {
+            var h = new Host();
+            Directory.CreateDirectory(h.SceneFolder);
+            File.WriteAllText(Path.Combine(h.SceneFolder, name + ".json"), json);
+            return h;
+        }
+
+        public string SceneFolder => Path.Combine(Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
+
         /// <summary>Another start in the same game folder.</summary>
         public Host Again(string script, params string[] options)
         {

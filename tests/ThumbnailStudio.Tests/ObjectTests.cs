@@ -161,7 +161,7 @@ namespace ThumbnailStudio.Tests
             Near.Equal(0.15f, Slider(h.Screen(4), "Frame (s)"), 0.002f);
             Assert.Equal("True", h.Scene(7).Value("Frog(Clone)", "Animator", "enabled"));
         }
-    
+
         [Fact]
         public void SceneListSelectsHidesFreezesAndDeletes()
         {
@@ -192,12 +192,11 @@ namespace ThumbnailStudio.Tests
         [Fact]
         public void SavesAndLoadsScenes()
         {
-            string folder = "BepInEx/config/ThumbnailStudio/Scenes";
             var h = Host.Run(Open + Beetle + "type Name Bob\ngui Lights\ngui White Point\nmouse 520 300\nclick\nslide \"  Red\" 0.5\n" +
                 "gui Scene\ntype \"Saved scenes\" a/b \ngui Save\ntype \"Saved scenes\"    \ngui Save\nscreen\n" +
                 "gui Bob  ·  Creature\ntype pos0 3\nframes 1\ngui Load#1\nframes 5\nscene\ngui Add#1\nframes 5\nscene\ngui Del#2\nscreen");
             Assert.Contains("[Studio] Saved scene 'a_b' (2 objects)", h.Output);
-            Assert.True(File.Exists(Path.Combine(h.Dir, folder, "a_b.json")));
+            Assert.True(File.Exists(Path.Combine(h.SceneFolder, "a_b.json")));
             Assert.Contains("a_b | [Load] | [Add] | [Del]\nscene | [Load] | [Add] | [Del]", h.Screen(1));
             var loaded = h.Scene(1);
             Assert.Contains("[Studio] Loaded scene 'a_b' (2 objects)", h.Output);
@@ -207,11 +206,11 @@ namespace ThumbnailStudio.Tests
             Assert.Contains("color=RGBA(0.5, 1, 1, 1)", loaded.Component("TS Light White Point", "Light"));
             Assert.Equal(2, h.Scene(2).Objects.Count(m => m.Groups["path"].Value == "Beetle(Clone)"));
             Assert.DoesNotContain("\nscene | [Load]", h.Screen(2));
-            Assert.False(File.Exists(Path.Combine(h.Dir, folder, "scene.json")));
+            Assert.False(File.Exists(Path.Combine(h.SceneFolder, "scene.json")));
 
-            string file = Path.Combine(h.Dir, folder, "a_b.json");
+            string file = Path.Combine(h.SceneFolder, "a_b.json");
             File.WriteAllText(file, File.ReadAllText(file).Replace("\"map\": \"Island\"", "\"map\": \"Airport\""));
-            File.WriteAllText(Path.Combine(h.Dir, folder, "broken.json"), "{ \"objects\": [ {");
+            File.WriteAllText(Path.Combine(h.SceneFolder, "broken.json"), "{ \"objects\": [ {");
             h.Again(Open + Beetle + "gui Scene\ngui Load#1\nframes 5\nscene\ngui Load#2\nframes 2\nscene");
             Assert.Contains("[Studio] Scene was saved on 'Airport', positions may not match this map.", h.Output);
             Assert.Contains("[Studio] Load failed: ", h.Output);
@@ -295,10 +294,7 @@ namespace ThumbnailStudio.Tests
         [Fact]
         public void LoadFallsBackForUnknownTypesAndSkipsLocalProps()
         {
-            var h = new Host();
-            string folder = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "old.json"), "{ \"map\": \"Island\", \"objects\": [" +
+            var h = Host.WithScene("old", "{ \"map\": \"Island\", \"objects\": [" +
                 "{ \"kind\": \"Creature\", \"prefab\": \"0_Items/Frog\", \"name\": \"Hopper\", \"spawnType\": \"Teleporter\", \"pos\": [1, 0, 5] }," +
                 "{ \"kind\": \"Prop\", \"prefab\": \"Skeleton\", \"name\": \"Bones\", \"spawnType\": \"LocalProp\", \"pos\": [0, 0, 5] } ] }");
             h.Again(Open + "gui Scene\ngui Load\nframes 5\nscreen\nscene");

@@ -29,7 +29,7 @@ namespace ThumbnailStudio.Tests
             Near.Equal(Hour(h.Scene(6)), Hour(h.Scene(7)), 0.0001f);
 
             // Load restores the lock and the hour, wrapped into the day.
-            string file = Path.Combine(h.Dir, "BepInEx", "config", "ThumbnailStudio", "Scenes", "my scene.json");
+            string file = Path.Combine(h.SceneFolder, "my scene.json");
             h.Again(World + "gui Scene\ngui Load\nframes 2\ngui World\nscreen");
             Assert.Contains("Time  12:00 | {12}\n[x] Lock time (stop the day cycle)", h.Screen());
             File.WriteAllText(file, File.ReadAllText(file).Replace("\"time\": 12.0", "\"time\": 25.0"));
