@@ -13,7 +13,6 @@ namespace ThumbnailStudio.Tests
         private const string Double = Open + "gui Spawn in front of camera instead of click-to-place\ngui Scout Double\nframes 12\n";
         private const string D = "MushroomZombie_Player(Clone)";
 
-        private static float Dist(float[] a, float[] b) => (float)Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (a[i] - b[i]) * (a[i] - b[i])));
         private static float[] Sub(float[] a, float[] b) => Enumerable.Range(0, 3).Select(i => a[i] - b[i]).ToArray();
 
         [Fact]
@@ -80,18 +79,18 @@ namespace ThumbnailStudio.Tests
             Near.Equal(new[] { 1f, 0f, 0f }, Sub(moved.Pos(D + "/Rig/Hand_R"), a.Pos(D + "/Rig/Hand_R")), 0.002f);
             var turned = h.Scene(4);
             float[] hand = Sub(turned.Pos(D + "/Rig/Hand_R"), turned.Pos(D + "/Rig/Hip")), was = Sub(a.Pos(D + "/Rig/Hand_R"), a.Pos(D + "/Rig/Hip"));
-            Near.Equal(Dist(was, new float[3]), Dist(hand, new float[3]), 0.002f);
+            Near.Equal(Near.Distance(was, new float[3]), Near.Distance(hand, new float[3]), 0.002f);
             // A quarter turn to the left brings what was to the right (x) to the front (z).
             Near.Equal(was[0], hand[2], 0.002f);
             // Frozen mid-fall: the body holds, and turns rigidly about its pivot.
             var frozen = h.Scene(5);
             Assert.Contains("data.fallSeconds=", frozen.Component(D, "Character"));
-            float[] hip = frozen.Pos(D + "/Rig/Hip"), head = frozen.Pos(D + "/Rig/Hand_R");
+            float[] hip = frozen.Pos(D + "/Rig/Hip"), handR = frozen.Pos(D + "/Rig/Hand_R");
             Assert.True(hip[1] < 0.9f, "mid-fall hip " + hip[1]);
             var turnedFrozen = h.Scene(6);
             Near.Equal(hip, turnedFrozen.Pos(D + "/Rig/Hip"), 0.002f);
-            Near.Equal(Dist(hip, head), Dist(turnedFrozen.Pos(D + "/Rig/Hip"), turnedFrozen.Pos(D + "/Rig/Hand_R")), 0.002f);
-            Assert.True(Dist(head, turnedFrozen.Pos(D + "/Rig/Hand_R")) > 0.3f);
+            Near.Equal(Near.Distance(hip, handR), Near.Distance(turnedFrozen.Pos(D + "/Rig/Hip"), turnedFrozen.Pos(D + "/Rig/Hand_R")), 0.002f);
+            Assert.True(Near.Distance(handR, turnedFrozen.Pos(D + "/Rig/Hand_R")) > 0.3f);
             // Physics: the game stands the body up again, still without its AI.
             var live = h.Scene(7);
             Near.Equal(0.9f, live.Pos(D + "/Rig/Hip")[1], 0.02f);

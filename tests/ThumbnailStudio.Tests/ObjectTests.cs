@@ -287,8 +287,7 @@ namespace ThumbnailStudio.Tests
             Near.Equal(new[] { 1.177f, 1.7f, 0.155f }, s2.Pos("MainCamera"), 0.02f);
             // Focus brings the camera to 2.5 m from a far selection and looks at it.
             float[] cam = h.Scene(3).Pos("MainCamera"), bug = h.Scene(3).Pos("Beetle(Clone)");
-            float d = (float)System.Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (cam[i] - bug[i]) * (cam[i] - bug[i])));
-            Near.Equal(2.5f, d, 0.05f);
+            Near.Equal(2.5f, Near.Distance(cam, bug), 0.05f);
         }
 
         [Fact]
