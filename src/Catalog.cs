@@ -209,7 +209,7 @@ namespace ThumbnailStudio
             }
         }
 
-        public static StudioObject Spawn(SpawnDef def, Vector3 groundPos, Quaternion rot)
+        public static StudioObject Spawn(SpawnDef def, Vector3 groundPos, Quaternion rot, bool drop = true)
         {
             switch (def.Type)
             {
@@ -236,7 +236,7 @@ namespace ThumbnailStudio
                         Studio.Toast(def.Name + " can't be spawned safely.");
                         return null;
                     }
-                    // Spawned 0.3 m up and frozen, then dropped to the ground a frame later.
+                    // Spawned 0.3 m up and frozen, then (a fresh spawn only) dropped to the ground a frame later.
                     var go = NetSpawn(def.Prefab, groundPos + Vector3.up * 0.3f, rot);
                     if (!go) return null;
                     var kind = def.Category == "Creatures" ? ObjKind.Creature : def.Type == SpawnType.Item ? ObjKind.Item : ObjKind.Prop;
@@ -244,7 +244,7 @@ namespace ThumbnailStudio
                     var po = new PropObject(go, kind, def.Prefab, def.Name.Split(new[] { "  (" }, System.StringSplitOptions.None)[0]) { SpawnType = def.Type };
                     po.SetFrozen(true);
                     // physics settles over a frame or two before it can stick to the ground
-                    Studio.Instance.StartCoroutine(DropNextFrame(po));
+                    if (drop) Studio.Instance.StartCoroutine(DropNextFrame(po));
                     return po;
             }
         }

@@ -417,7 +417,8 @@ namespace ThumbnailStudio
                 {
                     SpawnDef def = new SpawnDef { Name = d.name, Prefab = d.prefab, Type = t,
                         Category = d.kind == "Creature" ? "Creatures" : "Items" };
-                    o = Spawner.Spawn(def, pos, rot);
+                    // Not dropped: the caller puts it at its saved place.
+                    o = Spawner.Spawn(def, pos, rot, false);
                     break;
                 }
             }

@@ -102,7 +102,7 @@ namespace ThumbnailStudio.Tests
         {
             var h = Host.Run(Open + Beetle + "type Name Bob\nscreen\ntype pos0 2\nframes 1\ngui +#3\nslide Yaw 90\ngui +10#1\nscene\n" +
                 "gui Lie on back\nscene\ngui Upright\nslide Scale 2\nscene\n" +
-                "gui Face cam\ngui To cam\nframes 1\nscene\ngui Copy\nframes 1\nscene\nkey D\ndown LeftControl\nkey D\nup LeftControl\nscene\n" +
+                "gui Face cam\ngui To cam\nframes 1\nscene\ntype pos1 2\nframes 1\ngui Copy\nframes 1\nscene\nkey D\ndown LeftControl\nkey D\nup LeftControl\nscene\n" +
                 "gui Delete\ngui Scene\ngui Bob  ·  Creature#1\nkey Delete\nscene\n" +
                 "gui Spawn\ngui Backdrops\ngui Green Floor\nmouse 640 300\nclick\nslide \"  Height\" 2\nscene\n");
             var s1 = h.Scene(1);
@@ -118,7 +118,8 @@ namespace ThumbnailStudio.Tests
             Near.Equal(new[] { 0f, 0f, 2.898f }, h.Scene(4).Pos("Beetle(Clone)"));
             var copies = h.Scene(5).Objects.Where(m => m.Groups["path"].Value == "Beetle(Clone)").ToList();
             Assert.Equal(2, copies.Count);
-            Near.Equal(new[] { 0.8f, 0f, 2.898f }, Scene.Vec(copies[1].Groups["pos"].Value));
+            // A copy of a raised prop keeps its height.
+            Near.Equal(new[] { 0.8f, 2f, 2.898f }, Scene.Vec(copies[1].Groups["pos"].Value));
             Assert.Equal(3, h.Scene(6).Objects.Count(m => m.Groups["path"].Value == "Beetle(Clone)"));
             Assert.Equal(1, h.Scene(7).Objects.Count(m => m.Groups["path"].Value == "Beetle(Clone)"));
             Near.Equal(new[] { 12f, 2f, 12f }, h.Scene(8).Scale("TS Backdrop Green Floor"));
@@ -192,7 +193,7 @@ namespace ThumbnailStudio.Tests
         [Fact]
         public void SavesAndLoadsScenes()
         {
-            var h = Host.Run(Open + Beetle + "type Name Bob\ngui Lights\ngui White Point\nmouse 520 300\nclick\nslide \"  Red\" 0.5\n" +
+            var h = Host.Run(Open + Beetle + "type Name Bob\ntype pos1 2\ngui Lights\ngui White Point\nmouse 520 300\nclick\nslide \"  Red\" 0.5\n" +
                 "gui Scene\ntype \"Saved scenes\" a/b \ngui Save\ntype \"Saved scenes\"    \ngui Save\nscreen\n" +
                 "gui Bob  ·  Creature\ntype pos0 3\nframes 1\ngui Load#1\nframes 5\nscene\ngui Add#1\nframes 5\nscene\ngui Del#2\nscreen");
             Assert.Contains("[Studio] Saved scene 'a_b' (2 objects)", h.Output);
@@ -201,7 +202,8 @@ namespace ThumbnailStudio.Tests
             var loaded = h.Scene(1);
             Assert.Contains("[Studio] Loaded scene 'a_b' (2 objects)", h.Output);
             Assert.Single(loaded.Objects, m => m.Groups["path"].Value == "Beetle(Clone)");
-            Near.Equal(new[] { 0f, 0f, 4.548f }, loaded.Pos("Beetle(Clone)"));
+            // The frozen beetle comes back in mid-air, where it was saved.
+            Near.Equal(new[] { 0f, 2f, 4.548f }, loaded.Pos("Beetle(Clone)"));
             Assert.Equal("True", loaded.Value("Beetle(Clone)", "Rigidbody", "isKinematic"));
             Assert.Contains("color=RGBA(0.5, 1, 1, 1)", loaded.Component("TS Light White Point", "Light"));
             Assert.Equal(2, h.Scene(2).Objects.Count(m => m.Groups["path"].Value == "Beetle(Clone)"));
