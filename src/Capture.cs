@@ -116,11 +116,12 @@ namespace ThumbnailStudio
                     var crop = new Texture2D(w, h, TextureFormat.RGB24, false);
                     crop.SetPixels(full.GetPixels(x, y, w, h));
                     crop.Apply();
-                    File.WriteAllBytes(file, crop.EncodeToPNG());
-                    // Both textures are engine objects and are destroyed so that repeated captures
-                    // don't pile them up.
+                    byte[] png = crop.EncodeToPNG();
+                    // Both textures are engine objects and are destroyed before the write, so that
+                    // repeated captures, failed ones too, don't pile them up.
                     UnityEngine.Object.Destroy(full);
                     UnityEngine.Object.Destroy(crop);
+                    File.WriteAllBytes(file, png);
                 }
                 // This is set only on success; the check at the end uses it to report success for
                 // this capture only.

@@ -705,7 +705,8 @@ namespace ThumbnailStudio
 
         public override void OnDeleted()
         {
-            if (Ch) ByCharacter.Remove(Ch);
+            // A newer actor for the same Character keeps its entry.
+            if (Ch && ByCharacter.TryGetValue(Ch, out var a) && a == this) ByCharacter.Remove(Ch);
         }
 
         public void Release()
@@ -765,6 +766,7 @@ namespace ThumbnailStudio
             Eyes = d.eyes;
             Mouth = d.mouth;
             Mushrooms = d.mushrooms;
+            LookPlayer = d.lookPlayer;
             LimbOffsets.Clear();
             // Limbs are read as groups of four: the part type, then x, y and z. An incomplete
             // trailing group is ignored.

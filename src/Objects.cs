@@ -98,7 +98,7 @@ namespace ThumbnailStudio
                 if (r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer) continue;
                 // Disabled renderers are skipped unless this object hid them itself, so a hidden
                 // object still has real bounds.
-                if (!r.enabled && !Hidden) continue;
+                if (!r.enabled && !_hiddenRenderers.Contains(r)) continue;
                 if (first) { b = r.bounds; first = false; }
                 else b.Encapsulate(r.bounds);
             }

@@ -591,9 +591,9 @@ namespace ThumbnailStudio
             if (picked >= 0) Env.SetTime(Env.TimePresets[picked].Value, true);
 
             Header("Sky look (biome profiles)");
-            // While the list is null, the Refresh button is not drawn that frame because of the
-            // short-circuit.
-            if (_profiles == null || Btn("Refresh list")) _profiles = Env.Profiles();
+            // The Refresh button is drawn first so every pass lays out the same controls; a null
+            // list is filled as well.
+            if (Btn("Refresh list") || _profiles == null) _profiles = Env.Profiles();
             _scrollProfiles = GUILayout.BeginScrollView(_scrollProfiles, GUILayout.Height(90f));
             foreach (var p in _profiles)
             {
@@ -819,7 +819,7 @@ namespace ThumbnailStudio
             GUILayout.BeginHorizontal();
             GUILayout.Label("Name", _label, GUILayout.Width(44f));
             o.Name = GUILayout.TextField(o.Name, _field);
-            if (Btn("Close", GUILayout.Width(50f))) { _s.Selected = null; return; }
+            if (Btn("Close", GUILayout.Width(50f))) _s.Selected = null;
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
@@ -841,7 +841,7 @@ namespace ThumbnailStudio
             if (Btn("Delete")) _s.DeleteSelected();
             GUI.enabled = true;
             GUILayout.EndHorizontal();
-            // Delete can clear the selection above; nothing more is drawn for it then.
+            // Close or Delete can clear the selection above; nothing more is drawn for it then.
             if (_s.Selected == null) return;
 
             TransformSection(o);

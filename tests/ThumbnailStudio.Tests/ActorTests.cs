@@ -276,15 +276,17 @@ namespace ThumbnailStudio.Tests
         public void LoadsLegacyAndUnknownModesAsPosedAndIgnoresAPartialLimb()
         {
             var h = Host.WithScene("old", "{ \"objects\": [" +
-                "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie_Player\", \"name\": \"Old\", \"spawnType\": \"ScoutDouble\", \"mode\": \"Frozen\"," +
+                "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie_Player\", \"name\": \"Old\", \"spawnType\": \"ScoutDouble\", \"mode\": \"Frozen\", \"lookPlayer\": \"Alice\"," +
                 "  \"pos\": [0, 0.96, 6], \"rot\": [0, 1, 0, 0], \"clip\": \"A_Scout_Emote_Wave\", \"clipTime\": 0.75, \"clipPlaying\": false, \"limbs\": [3, 45, 0, 0, 4, 10] }," +
                 "{ \"kind\": \"Actor\", \"prefab\": \"MushroomZombie\", \"name\": \"Odd\", \"spawnType\": \"Character\", \"mode\": \"Dancing\", \"pos\": [3, 0.96, 6] } ] }");
-            h.Again(Open + "gui Scene\ngui Load\nframes 20\nscene\ngui Old  ·  Actor\nscreen\ngui Odd  ·  Actor\nscreen");
+            h.Again(Open + "gui Scene\ngui Load\nframes 20\nscene\ngui Old  ·  Actor\nscreen\ngui Odd  ·  Actor\nscreen\ngui Save");
             var s = h.Scene();
             Near.Equal(new[] { 45f, 180f, 150f }, s.Rot(D + "/Rig/Arm_R"), 0.1f);
             Near.Equal(new[] { 0f, 180f, 0f }, s.Rot(D + "/Rig/Head"), 0.1f);
             Assert.Contains("[*Posed*] | [Frozen]", h.Screen(1));
             Assert.Contains("[*Posed*] | [Frozen]", h.Screen(2));
+            // Alice isn't in the room: the double wears the local player's look but keeps hers.
+            Assert.Contains("\"lookPlayer\": \"Alice\"", File.ReadAllText(Path.Combine(h.SceneFolder, "my scene.json")));
         }
 }
 }
