@@ -237,9 +237,8 @@ namespace ThumbnailStudio
                 }
                 else
                 {
-                    Vector3 axis = ax;
-                    Vector3 u = Vector3.Cross(axis, Mathf.Abs(axis.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
-                    Vector3 v = Vector3.Cross(axis, u);
+                    Vector3 u = Vector3.Cross(ax, Mathf.Abs(ax.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
+                    Vector3 v = Vector3.Cross(ax, u);
                     const int seg = 48;
                     Vector2 prev = default; bool hp = false;
                     for (int k = 0; k <= seg; k++)

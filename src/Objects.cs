@@ -66,7 +66,7 @@ namespace ThumbnailStudio
             else
             {
                 foreach (Renderer r in _hiddenRenderers)
-                    if ((bool)r) r.enabled = true;
+                    if (r) r.enabled = true;
                 _hiddenRenderers.Clear();
             }
         }

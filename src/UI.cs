@@ -585,9 +585,8 @@ namespace ThumbnailStudio
             if (!Env.LockTime) Env.TimeSpeed = Slider("Day speed", Env.TimeSpeed, 0f, 50f, "0.0x");
 
             // With -1 as current, Choice yields an index only on the frame a preset is clicked.
-            int picked = -1;
             var names = Env.TimePresets.Select(p => p.Key).ToArray();
-            picked = Choice(-1, names, 4);
+            int picked = Choice(-1, names, 4);
             if (picked >= 0) Env.SetTime(Env.TimePresets[picked].Value, true);
 
             Header("Sky look (biome profiles)");
@@ -1021,8 +1020,7 @@ namespace ThumbnailStudio
             string[] eyeNames = new[] { "Default" }.Concat(eyes.Select(x => x.Key)).ToArray();
             // Choice indices are shifted by one so "Default" (index 0) maps to Eyes = -1. Eye k is
             // at index k+1.
-            int newEye = Choice(a.Eyes + 1, eyeNames, 5) - 1;
-            a.Eyes = newEye;
+            a.Eyes = Choice(a.Eyes + 1, eyeNames, 5) - 1;
             if (a.MouthCount > 0)
             {
                 string[] mNames = new[] { "Default" }.Concat(Enumerable.Range(1, a.MouthCount).Select(i => "Mouth " + i)).ToArray();
@@ -1269,7 +1267,7 @@ namespace ThumbnailStudio
             // is passed through unchanged. The invariant culture means "1.5" parses in every
             // locale, and AllowThousands turns "1,000" into 1000.
             if (focused && float.TryParse(_edit[key],
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                NumberStyles.Float | NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture, out result))
                 return result;
             return v;
