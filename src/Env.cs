@@ -96,8 +96,8 @@ public static class Env {
     public static void Tick() {
         foreach (var z in Zones) {
             if (!z.Zone) continue;
-            bool ever = z.Force == 1 && z.Everywhere;
-            if (ever && !z.Expanded) {
+            bool everywhere = z.Force == 1 && z.Everywhere;
+            if (everywhere && !z.Expanded) {
                 // Bounds are re-read at expansion time, so edits made since the refresh are what
                 // gets restored.
                 z.OrigBounds = z.Zone.windZoneBounds;
@@ -105,7 +105,7 @@ public static class Env {
                 // position.
                 z.Zone.windZoneBounds = new Bounds(z.OrigBounds.center, Vector3.one * 200000f);
                 z.Expanded = true;
-            } else if (!ever && z.Expanded) {
+            } else if (!everywhere && z.Expanded) {
                 z.Zone.windZoneBounds = z.OrigBounds;
                 z.Expanded = false;
             }

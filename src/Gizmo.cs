@@ -175,7 +175,7 @@ namespace ThumbnailStudio
             Vector3 v = Vector3.Cross(axis, u);
             const int seg = 40;
             float best = float.MaxValue;
-            Vector2 prev = default; bool hp = false;
+            Vector2 prev = default; bool havePrev = false;
             // Running to k == seg closes the loop. A segment is skipped when either end fails to
             // project.
             for (int k = 0; k <= seg; k++)
@@ -183,8 +183,8 @@ namespace ThumbnailStudio
                 float a = k / (float)seg * Mathf.PI * 2f;
                 Vector2 p;
                 bool ok = Draw.ToScreen(cam, pivot + (u * Mathf.Cos(a) + v * Mathf.Sin(a)) * r, out p);
-                if (ok && hp) best = Mathf.Min(best, Draw.DistToSegment(mouse, prev, p));
-                prev = p; hp = ok;
+                if (ok && havePrev) best = Mathf.Min(best, Draw.DistToSegment(mouse, prev, p));
+                prev = p; havePrev = ok;
             }
             return best;
         }
@@ -240,7 +240,7 @@ namespace ThumbnailStudio
                     Vector3 u = Vector3.Cross(ax, Mathf.Abs(ax.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
                     Vector3 v = Vector3.Cross(ax, u);
                     const int seg = 48;
-                    Vector2 prev = default; bool hp = false;
+                    Vector2 prev = default; bool havePrev = false;
                     for (int k = 0; k <= seg; k++)
                     {
                         float a = k / (float)seg * Mathf.PI * 2f;
@@ -248,8 +248,8 @@ namespace ThumbnailStudio
                         // The radius must match the 0.85 factor used in Pick, or clicks will miss
                         // the drawn ring.
                         bool ok = Draw.ToScreen(cam, pivot + (u * Mathf.Cos(a) + v * Mathf.Sin(a)) * size * 0.85f, out p);
-                        if (ok && hp) Draw.Line(prev, p, active == i ? 3.5f : 2.5f, c);
-                        prev = p; hp = ok;
+                        if (ok && havePrev) Draw.Line(prev, p, active == i ? 3.5f : 2.5f, c);
+                        prev = p; havePrev = ok;
                     }
                 }
             }

@@ -597,8 +597,8 @@ namespace ThumbnailStudio
             foreach (var p in _profiles)
             {
                 // The Unity bool check is false for a destroyed cycle object as well as null.
-                bool cur2 = Env.DN && Env.DN.newProfile == p;
-                if (BtnOn(p.name, cur2)) Env.SetProfile(p);
+                bool active = Env.DN && Env.DN.newProfile == p;
+                if (BtnOn(p.name, active)) Env.SetProfile(p);
             }
             GUILayout.EndScrollView();
 
@@ -999,18 +999,18 @@ namespace ThumbnailStudio
             if (sel < 0) sel = 0;
             sel = Choice(sel, partNames, 5);
             _limb = (int)parts[sel];
-            var pv = (BodypartType)_limb;
+            var limb = (BodypartType)_limb;
             Vector3 off;
             // An absent limb leaves off at zero.
-            a.LimbOffsets.TryGetValue(pv, out off);
+            a.LimbOffsets.TryGetValue(limb, out off);
             off.x = Slider("  Forward/back", off.x, -180f, 180f, "0");
             off.y = Slider("  Twist", off.y, -180f, 180f, "0");
             off.z = Slider("  Side", off.z, -180f, 180f, "0");
             // All-zero offsets are removed, so the dictionary holds only limbs that were actually
             // changed.
-            if (off == Vector3.zero) a.LimbOffsets.Remove(pv); else a.LimbOffsets[pv] = off;
+            if (off == Vector3.zero) a.LimbOffsets.Remove(limb); else a.LimbOffsets[limb] = off;
             GUILayout.BeginHorizontal();
-            if (Btn("Reset " + partNames[sel])) a.LimbOffsets.Remove(pv);
+            if (Btn("Reset " + partNames[sel])) a.LimbOffsets.Remove(limb);
             if (Btn("Reset all limbs")) { a.LimbOffsets.Clear(); a.HeadTilt = a.HeadTurn = 0f; }
             GUILayout.EndHorizontal();
             if (a.Mode != ActorMode.Posed) Note("Limb and head tweaks apply in Posed mode.");
