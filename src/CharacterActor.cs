@@ -438,11 +438,7 @@ namespace ThumbnailStudio
                     PosePos = pos;
                     PoseRot = rot;
                     SyncLook(rot);
-                    if (_poseCaptured)
-                    {
-                        ApplyPuppetPose();
-                        break;
-                    }
+                    if (_poseCaptured) ApplyPuppetPose();
                     break;
                 case ActorMode.Frozen:
                     // Rotate the whole body rigidly about the pivot.

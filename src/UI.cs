@@ -574,7 +574,7 @@ namespace ThumbnailStudio
             // clock.
             float cur = Env.LockTime ? Env.LockedTime : Env.CurrentTime;
             GUILayout.BeginHorizontal();
-            GUILayout.Label("Time  " + HourText(cur), _label, GUILayout.Width(120f));
+            GUILayout.Label("Time  " + HourText(cur), _label, GUILayout.Width(LabelW));
             // The top stops at 23.99 so the slider never reaches 24.
             float target = GUILayout.HorizontalSlider(cur, 0f, 23.99f);
             GUILayout.EndHorizontal();
@@ -1080,7 +1080,9 @@ namespace ThumbnailStudio
             {
                 // The length is floored at 0.01 so a zero-length clip still gives a usable slider
                 // range. Dragging the slider pauses playback.
-                float len = Mathf.Max(0.01f, a.Clip.length); float t = Slider("Frame (s)", a.ClipTime, 0f, len, "0.00"); if (Mathf.Abs(t - a.ClipTime) > 0.0001f) { a.ClipTime = t; a.ClipPlaying = false; }
+                float len = Mathf.Max(0.01f, a.Clip.length);
+                float t = Slider("Frame (s)", a.ClipTime, 0f, len, "0.00");
+                if (Mathf.Abs(t - a.ClipTime) > 0.0001f) { a.ClipTime = t; a.ClipPlaying = false; }
                 a.ClipSpeed = Slider("Speed", a.ClipSpeed, -2f, 3f, "0.00");
             }
 
